@@ -1,0 +1,6 @@
+namespace ElviLor.Enc.Net;
+
+public interface IRunnable
+{
+    void Run();
+}
