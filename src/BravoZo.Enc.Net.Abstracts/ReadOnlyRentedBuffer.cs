@@ -56,6 +56,19 @@ public class ReadOnlyRentedBuffer<T> : AbstractRentedBuffer<T>
   }
 
   /// <summary>
+  /// 지정된 ReadOnlySequence<T>에서 읽기 전용 버퍼를 초기화합니다.
+  /// 데이터는 내부 배열으로 복사됩니다.
+  /// </summary>
+  /// <param name="sequence">복사할 데이터가 포함된 ReadOnlySequence<T>.</param>
+  public ReadOnlyRentedBuffer(ReadOnlySequence<T> sequence) : base(checked((int)sequence.Length))
+  {
+    if (sequence.Length > 0)
+      sequence.CopyTo(RentedArray);
+
+    Length = (int)sequence.Length;
+  }
+
+  /// <summary>
   /// WritableRentedBuffer 인스턴스로부터 읽기 전용 버퍼를 생성합니다.
   /// Copy-On-Write를 위해 원본 버퍼의 배열과 참조 카운트를 공유하며,
   /// 원본 버퍼의 참조 카운트를 Retain()하여 유지합니다.

@@ -15,6 +15,17 @@ public sealed class IPAddressConverter : IBinaryTypeConverter
     public Type TargetType => typeof(IPAddress);
     public int Size => TotalSize;
 
+    public void Write(Span<byte> destination, object value)
+    {
+        var address = (IPAddress)value;
+        var bytes = address.GetAddressBytes();
+        destination[..TotalSize].Clear();
+        BinaryPrimitives.WriteInt32LittleEndian(destination, bytes.Length);
+        bytes.CopyTo(destination[AddressOffset..]);
+        if (bytes.Length == 16)
+            BinaryPrimitives.WriteInt64LittleEndian(destination[ScopeIdOffset..], address.ScopeId);
+    }
+
     public object Read(ReadOnlySpan<byte> source)
     {
         var family = BinaryPrimitives.ReadInt32LittleEndian(source);

@@ -442,7 +442,7 @@ public static class BinaryUtil
 
         if (IsSerializablePrimitive(type) || type.IsEnum)
         {
-            GetAlign(type, size, align).Deconstruct(out var padding, out var len);
+            var (padding, len) = GetAlign(type, size, align);
 
             size += padding + len;
             return;
@@ -454,7 +454,7 @@ public static class BinaryUtil
 
             if (IsSerializablePrimitive(elementType))
             {
-                GetAlign(elementType, size, align).Deconstruct(out var padding, out var elementSize);
+                var (padding, elementSize) = GetAlign(elementType, size, align);
 
                 size += padding + (elementSize * array.Length);
                 return;
@@ -505,7 +505,7 @@ public static class BinaryUtil
 
                 if (obj is null && GetSize(mType!) > 0)
                 {
-                    GetAlign(mType!, size, align).Deconstruct(out var padding, out var val);
+                    var (padding, val) = GetAlign(mType!, size, align);
 
                     size += padding + val;
                     continue;
@@ -581,7 +581,7 @@ public static class BinaryUtil
 
         if (IsSerializablePrimitive(type) || type.IsEnum)
         {
-            GetAlign(type, size, align, false).Deconstruct(out var padding, out var len);
+            var (padding, len) = GetAlign(type, size, align, false);
             size += padding + len;
             return;
         }
