@@ -31,6 +31,11 @@ public static class MemberExtensions
              : [.. type.GetFields(flags).Concat(type.GetTypeAndInterfaceProperties(flags).Cast<MemberInfo>())];
   }
 
+  /// <summary>
+  /// 타입의 공개 인스턴스 필드와 프로퍼티 목록(<see cref="MemberSet"/>)을 가져옴
+  /// </summary>
+  public static MemberSet GetMemberSet(this Type type) => new(type);
+
   public static void SetValue(this MemberInfo member, object? obj, object? value,
                               IFormatProvider? formatProvider = null)
   {
