@@ -77,7 +77,8 @@ public class RentedBufferRuleTests
     [Fact]
     public void ReadOnlyAdvanceRefusesMoreThanItsReadableBytes()
     {
-        using var buffer = RentedBuffer.Create(new byte[] { 1, 2, 3 });
+        using var buffer = RentedBuffer.Create(new ReadOnlySequence<byte>(new byte[] { 1, 2, 3 }));
+        Assert.Equal(new byte[] { 1, 2, 3 }, buffer.WrittenSpan.ToArray());
         buffer.Advance(2);
         Assert.Equal((2, 1), (buffer.ReaderIndex, buffer.ReadableBytes));
         Assert.Throws<ArgumentOutOfRangeException>(() => buffer.Advance(2));

@@ -35,7 +35,6 @@ public class TransportTests
     public async Task ReceivedBuffersRaiseRawDataThenOneReadCompletedAndAreReleased()
     {
         using var t = new TestTransport();
-        t.Connect();
         var events = new List<string>();
         var firstSeen = new ManualResetEventSlim();
         var goOn = new ManualResetEventSlim();
@@ -48,6 +47,11 @@ public class TransportTests
         };
         t.ReadCompleted += _ => { lock (events) events.Add("done"); };
 
+        var whileInactive = RentedBuffer.Create(new byte[] { 0 });
+        t.Receive(whileInactive);
+        await TestTransport.Until(() => whileInactive.IsDisposed);
+        await Task.Delay(50);
+        t.Connect();
         t.Receive(buffers[0]);
         Assert.True(firstSeen.Wait(Wait));
         t.Receive(buffers[1]);
@@ -72,8 +76,8 @@ public class TransportTests
         using var t = new TestTransport { WriteBufferHighWaterMark = 4, WriteBufferLowWaterMark = 2 };
         var gate = new TaskCompletionSource();
         t.OnSend = _ => gate.Task;
-        var changes = new List<bool>();
-        t.WritabilityChanged += tr => { lock (changes) changes.Add(((TestTransport)tr).IsWritable); };
+        var changes = new List<(bool, int)>();
+        t.WritabilityChanged += tr => { lock (changes) changes.Add((t.IsWritable, t.PendingWriteCount)); };
         t.Connect();
 
         var writable = new List<bool>();
@@ -87,7 +91,7 @@ public class TransportTests
         gate.SetResult();
         await TestTransport.Until(() => t.PendingWriteCount == 0);
         Assert.True(t.IsWritable);
-        Assert.Equal(new[] { false, true }, changes);
+        Assert.Equal(new[] { (false, 4), (true, 2) }, changes);
         Assert.Equal(Enumerable.Range(1, 6).Select(i => (byte)i), t.Sent.Select(b => b[0]));
     }
 
