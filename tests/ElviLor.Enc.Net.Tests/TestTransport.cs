@@ -80,7 +80,7 @@ public sealed class TestTransport : AbstractTransport<TestTransport>
 }
 
 /// <summary>풀과 읽기 작업 테스트용 IEventArg.</summary>
-public sealed class TestEventArg : IEventArg
+public class TestEventArg : IEventArg
 {
     public object UserToken { get; set; } = null!;
     public Memory<byte> Buffer;
@@ -94,6 +94,8 @@ public sealed class TestEventArg : IEventArg
     public void Reset() => Resets++;
     public void Dispose() => Disposed.TrySetResult();
 }
+
+public sealed class OtherEventArg : TestEventArg;
 
 /// <summary>
 /// 호출 프로그램이 건네는 채널, 파이프라인, 이벤트 루프의 테스트용 대역(DispatchProxy).

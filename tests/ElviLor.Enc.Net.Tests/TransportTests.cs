@@ -246,6 +246,14 @@ public class TransportTests
         Assert.True(extra.Disposed.Task.IsCompleted);
         Assert.False(op.Disposed.Task.IsCompleted);
 
+        var pool = new EventArgsPool(4);
+        var other = new OtherEventArg();
+        pool.Push(other);
+        pool.Push(op);
+        Assert.Same(other, pool.Pop<OtherEventArg>());   // 다른 타입이 위에 있어도 찾아 꺼낸다.
+        Assert.Same(op, pool.Pop<TestEventArg>());
+        Assert.Null(pool.Pop<OtherEventArg>());
+
         Assert.True(t.TryWrite(op));
         Assert.False(t.TryWrite(op));
         Assert.Equal(1, t.ScheduledWriteCount);

@@ -394,16 +394,24 @@ public class EventArgsPool
     public TEventArgs? Pop<TEventArgs>() where TEventArgs : class, IEventArg
     {
         int attempts = _pool.Count;
+        List<IEventArg>? skipped = null;
 
-        while (attempts-- >= 0 && _pool.TryPop(out var item))
+        try
         {
-            if (item is TEventArgs typedItem)
+            while (attempts-- >= 0 && _pool.TryPop(out var item))
             {
-                // Reset은 나중에 Push 할 때 호출됨.
-                return typedItem;
-            }
+                if (item is TEventArgs typedItem)
+                {
+                    // Reset은 나중에 Push 할 때 호출됨.
+                    return typedItem;
+                }
 
-            _pool.Push(item); // 잘못된 타입이면 다시 넣는다.
+                (skipped ??= []).Add(item); // 잘못된 타입이면 다시 넣는다. (바로 넣으면 같은 항목만 다시 꺼내므로 끝난 뒤 넣는다.)
+            }
+        }
+        finally
+        {
+            if (skipped is not null) _pool.PushRange(skipped.ToArray());
         }
 
         return null;
