@@ -85,7 +85,7 @@ public class BinarySerializerTests
         Assert.True(serializer.Encode(sample, out var buffer));
         using (buffer)
         {
-            Assert.Equal(serializer.Size(typeof(Sample)), buffer.ReadableBytes);
+            Assert.Equal(serializer.Size(typeof(Sample)), buffer!.ReadableBytes);
             Assert.True(serializer.Decode<Sample>(buffer.ReadOnlySequence, out var copy));
             Assert.NotNull(copy);
             Assert.Equal((sample.U8, sample.I32, sample.I64, sample.F64, sample.Color, sample.Flag, sample.Letter),
@@ -109,7 +109,7 @@ public class BinarySerializerTests
         Assert.True(serializer.Encode(NewSample(), out var buffer));
         using (buffer)
         {
-            var shorter = buffer.ReadOnlySequence.Slice(0, buffer.ReadableBytes - 1);
+            var shorter = buffer!.ReadOnlySequence.Slice(0, buffer.ReadableBytes - 1);
             Assert.False(serializer.Decode<Sample>(shorter, out _));
             Assert.False(serializer.Decode(shorter, typeof(Sample), out _));
         }
@@ -124,7 +124,7 @@ public class BinarySerializerTests
         Assert.True(serializer.Encode(new WithPoint { Tag = 9, At = new Point2 { X = 0x0102, Y = -2 } }, out var buffer));
         using (buffer)
         {
-            Assert.Equal(new byte[] { 9, 0x01, 0x02, 0xFF, 0xFE }, buffer.WrittenSpan.ToArray());
+            Assert.Equal(new byte[] { 9, 0x01, 0x02, 0xFF, 0xFE }, buffer!.WrittenSpan.ToArray());
             Assert.True(serializer.Decode<WithPoint>(buffer.ReadOnlySequence, out var copy));
             Assert.Equal((short)0x0102, copy!.At.X);
             Assert.Equal((short)-2, copy.At.Y);
