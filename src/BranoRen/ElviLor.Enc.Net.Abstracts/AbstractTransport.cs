@@ -396,25 +396,25 @@ public class EventArgsPool
         int attempts = _pool.Count;
         List<IEventArg>? skipped = null;
 
-        try
+        while (attempts-- >= 0 && _pool.TryPop(out var item))
         {
-            while (attempts-- >= 0 && _pool.TryPop(out var item))
+            if (item is TEventArgs typedItem)
             {
-                if (item is TEventArgs typedItem)
-                {
-                    // Reset은 나중에 Push 할 때 호출됨.
-                    return typedItem;
-                }
-
-                (skipped ??= []).Add(item); // 잘못된 타입이면 다시 넣는다. (바로 넣으면 같은 항목만 다시 꺼내므로 끝난 뒤 넣는다.)
+                // Reset은 나중에 Push 할 때 호출됨.
+                PushBack(skipped);
+                return typedItem;
             }
-        }
-        finally
-        {
-            if (skipped is not null) _pool.PushRange(skipped.ToArray());
+
+            (skipped ??= []).Add(item); // 잘못된 타입이면 다시 넣는다. (바로 넣으면 같은 항목만 다시 꺼내므로 끝난 뒤 넣는다.)
         }
 
+        PushBack(skipped);
         return null;
+    }
+
+    private void PushBack(List<IEventArg>? skipped)
+    {
+        if (skipped is not null) _pool.PushRange(skipped.ToArray());
     }
 
     public void Clear()
