@@ -26,6 +26,11 @@ public class Target
     public void Method() { }
 }
 
+public class ReadOnlyField
+{
+    public readonly int Fixed;
+}
+
 public class MemberTests
 {
     [Fact]
@@ -41,8 +46,9 @@ public class MemberTests
         Assert.Equal("count", ((DescriptionAttribute)count.GetAttribute(typeof(DescriptionAttribute), false)!).Description);
         Assert.False(set[2].IsDefined(typeof(DescriptionAttribute)));
         Assert.Null(set[2].GetAttribute(typeof(DescriptionAttribute), true));
-        Assert.Throws<NotSupportedException>(() => count.CanRead);
-        Assert.Throws<NotSupportedException>(() => count.CanWrite);
+        Assert.True(count.CanRead);
+        Assert.True(count.CanWrite);
+        Assert.False(typeof(ReadOnlyField).GetMemberSet()[0].CanWrite);
 
         var text = set[4];
         Assert.Equal(typeof(string), text.Type);

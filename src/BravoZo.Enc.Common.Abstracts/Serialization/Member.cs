@@ -33,6 +33,7 @@ public sealed class Member
       return _member.MemberType switch
       {
         MemberTypes.Property => ((PropertyInfo)_member).CanWrite,
+        MemberTypes.Field => !((FieldInfo)_member).IsInitOnly,
         _ => throw new NotSupportedException(_member.MemberType.ToString())
       };
     }
@@ -45,6 +46,7 @@ public sealed class Member
       return _member.MemberType switch
       {
         MemberTypes.Property => ((PropertyInfo)_member).CanRead,
+        MemberTypes.Field => true,
         _ => throw new NotSupportedException(_member.MemberType.ToString())
       };
     }
