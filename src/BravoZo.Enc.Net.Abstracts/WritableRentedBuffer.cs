@@ -82,6 +82,7 @@ public class WritableRentedBuffer<T> : AbstractRentedBuffer<T>, IWritableRentedB
       int position = index.IsFromEnd ? Length - index.Value : index.Value;
       if (position < 0 || position >= Length)
         throw new ArgumentOutOfRangeException(nameof(index));
+      EnsureCapacity(Length); // 읽기 전용 뷰와 공유 중이면 먼저 복사(COW)
       RentedArray[position] = value;
     }
   }
@@ -225,6 +226,7 @@ public class WritableRentedBuffer<T> : AbstractRentedBuffer<T>, IWritableRentedB
   /// <summary>
   /// 버퍼의 현재 용량이 지정된 요구 용량을 충족하도록 버퍼 크기를 조정합니다 (필요 시 확장).
   /// 확장 시 새로운 배열을 ArrayPool에 임대하여 기존 내용을 복사하고, 참조 카운트가 1 이하일 때만 기존 배열을 풀에 반환합니다.
+  /// 참조 카운트가 1보다 크면(읽기 전용 뷰와 배열 공유, COW) 용량이 충분해도 같은 크기의 새 배열에 복사합니다.
   /// 스레드 안전하지 않습니다.
   /// 이 메서드는 내부적으로 사용됩니다.
   /// </summary>
@@ -233,16 +235,17 @@ public class WritableRentedBuffer<T> : AbstractRentedBuffer<T>, IWritableRentedB
   /// <exception cref="InvalidOperationException">필요한 용량이 최대 용량을 초과하는 경우.</exception>
   private void EnsureCapacity(long requiredCapacity)
   {
-    if (requiredCapacity <= Capacity)
+    bool copyOnly = requiredCapacity <= Capacity;
+    if (copyOnly && ReferenceCount <= 1)
       return;
     
-    if (!_allowResize)
+    if (!copyOnly && !_allowResize)
       throw new ArgumentException("Requested size exceeds capacity and resizing is not allowed");
     
-    if (requiredCapacity > _maxCapacity)
+    if (!copyOnly && requiredCapacity > _maxCapacity)
       throw new InvalidOperationException($"Required capacity {requiredCapacity} exceeds maximum capacity {_maxCapacity}");
     
-    int newCapacity = (int)Math.Min(Math.Max(Capacity * (long)DefaultGrowFactor, requiredCapacity), _maxCapacity);
+    int newCapacity = copyOnly ? Capacity : (int)Math.Min(Math.Max(Capacity * (long)DefaultGrowFactor, requiredCapacity), _maxCapacity);
     var existingArray = RentedArray;
     T[]? newArray = null;
     try

@@ -19,7 +19,7 @@ public class RentedBufferTests
     [Fact]
     public void AsReadOnlySharesBytesAndHoldsAReferenceUntilReleased()
     {
-        var buffer = RentedBuffer.Create<byte>(8);
+        var buffer = (WritableRentedBuffer<byte>)RentedBuffer.Create<byte>(8);
         new byte[] { 1, 2, 3 }.CopyTo(buffer.GetSpan(3));
         buffer.Advance(3);
 
@@ -29,6 +29,12 @@ public class RentedBufferTests
         buffer.GetSpan(1)[0] = 4;
         buffer.Advance(1);
         Assert.Equal(3, view.WrittenSpan[2]);
+        buffer[0] = 7;
+        Assert.Equal((7, 1), (buffer[0], view.WrittenSpan[0]));
+        buffer.Reset();
+        buffer.Write(new byte[] { 9, 9 });
+        Assert.Equal(new byte[] { 9, 9 }, buffer.WrittenSpan.ToArray());
+        Assert.Equal(new byte[] { 1, 2, 3 }, view.WrittenSpan.ToArray());
 
         Assert.False(buffer.Release());
         Assert.Equal(1, buffer.ReferenceCount);
