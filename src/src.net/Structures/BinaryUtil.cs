@@ -256,7 +256,7 @@ public static class BinaryUtil
         => type is null ? null : Nullable.GetUnderlyingType(type) ?? type;
 
     internal static int ComputePadding(int offset, int align)
-        => align > 1 ? (-offset) & (align - 1) : 0;
+        => align > 1 ? (align - offset % align) % align : 0;
 
     internal static int GetSize(Type type)
     {
