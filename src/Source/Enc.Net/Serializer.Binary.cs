@@ -646,6 +646,11 @@ namespace ElviLor.Enc.Net
                 return true;
             }
 
+            // null 문자열·배열·참조 멤버는 빈 값으로 바꿔 그 크기만큼 0으로 채운다.
+            encodeTarget ??= memberType == typeof(string) ? string.Empty
+                : memberType.IsArray ? Array.CreateInstance(memberType.GetElementType()!, 0)
+                : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(memberType);
+
             int sizeRef = 0;
             var marshalAs = BinaryUtil.CheckMarshalAs(member, align, isDefaultAlign, ref sizeRef)
                 ? member.GetCustomAttributes<MarshalAsAttribute>().FirstOrDefault()
