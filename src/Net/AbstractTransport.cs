@@ -28,7 +28,7 @@ public abstract partial class AbstractTransport : DisposableBase, ITransport, IT
         get => (TransportState)Volatile.Read(ref _state);
         set
         {
-            int flags = 6;
+            int flags = (int)(TransportState.ReadScheduled | TransportState.WriteScheduled);
             int oldState;
             do
             {

@@ -8,7 +8,7 @@ namespace ElviLor.Enc.Net;
 /// 내부적으로 배열 길이에 따라 다른 풀(TinyPool, SmallPool, SharedPool, LargePool)을 사용합니다.
 /// </summary>
 /// <typeparam name="T">할당할 배열의 요소 타입.</typeparam>
-public class ArrayPoolAllocator<T> ()
+public class ArrayPoolAllocator<T>
 {
   /// <summary>
   /// ArrayPoolAllocator의 기본 인스턴스.
@@ -20,12 +20,12 @@ public class ArrayPoolAllocator<T> ()
   /// <summary>
   /// 16 이하의 작은 배열을 할당하기 위한 풀.
   /// </summary>
-  private static readonly ArrayPool<T> TinyPool = ArrayPool<T>.Create(16, 200);
+  private static readonly ArrayPool<T> TinyPool = ArrayPool<T>.Create(TinyPoolMaxLength, TinyPoolMaxArraysPerBucket);
     
   /// <summary>
   /// 128 이하의 중간 크기 배열을 할당하기 위한 풀.
   /// </summary>
-  private static readonly ArrayPool<T> SmallPool = ArrayPool<T>.Create(128, 100);
+  private static readonly ArrayPool<T> SmallPool = ArrayPool<T>.Create(SmallPoolMaxLength, SmallPoolMaxArraysPerBucket);
     
   /// <summary>
   /// 16MB 이하의 큰 배열을 할당하기 위한 공유 풀.
@@ -35,7 +35,7 @@ public class ArrayPoolAllocator<T> ()
   /// <summary>
   /// 16MB 초과의 매우 큰 배열을 할당하기 위한 풀.
   /// </summary>
-  private static readonly ArrayPool<T> LargePool = ArrayPool<T>.Create(int.MaxValue, 10);
+  private static readonly ArrayPool<T> LargePool = ArrayPool<T>.Create(int.MaxValue, LargePoolMaxArraysPerBucket);
 
   /// <summary>
   /// TinyPool에서 지원하는 최대 배열 길이.
