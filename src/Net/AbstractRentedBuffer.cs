@@ -234,12 +234,9 @@ public abstract class AbstractRentedBuffer<T> : DisposableBase, IReadOnlyRentedB
     get
     {
       ThrowIfDisposed();
-      Memory<T> memory;
       if (_array != null)
-        memory = _array.AsMemory(0, Length);
-      else
-        throw new ObjectDisposedException(GetType().Name);
-      return memory;
+        return _array.AsMemory(0, Length);
+      throw new ObjectDisposedException(GetType().Name);
     }
   }
 
@@ -252,12 +249,9 @@ public abstract class AbstractRentedBuffer<T> : DisposableBase, IReadOnlyRentedB
     get
     {
       ThrowIfDisposed();
-      Span<T> span;
       if (_array != null)
-        span = _array.AsSpan(0, Length);
-      else
-        throw new ObjectDisposedException(GetType().Name);
-      return span;
+        return _array.AsSpan(0, Length);
+      throw new ObjectDisposedException(GetType().Name);
     }
   }
 

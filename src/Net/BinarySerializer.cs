@@ -288,7 +288,7 @@ namespace ElviLor.Enc.Net
                     }
                     else
                     {
-                        var charArr = (char[])(object)array;
+                        var charArr = (char[])array;
                         for (int i = 0; i < charArr.Length; ++i)
                             charArr[i] = (char)span[i];
                     }
@@ -356,7 +356,6 @@ namespace ElviLor.Enc.Net
             object value;
             if (type.IsEnum)
             {
-                var underlying = type;
                 long raw = dataSize switch
                 {
                     4 => BitConverter.ToInt32(chunk),
@@ -364,7 +363,7 @@ namespace ElviLor.Enc.Net
                     8 => BitConverter.ToInt64(chunk),
                     _ => chunk[0]
                 };
-                value = Enum.ToObject(underlying, raw);
+                value = Enum.ToObject(type, raw);
             }
             else value = type switch
             {
@@ -488,8 +487,7 @@ namespace ElviLor.Enc.Net
             }
             else if (source is string str)
             {
-                var sCharWidth = charWidth;
-                var padding = BinaryUtil.ComputePadding(currentPosition, Math.Min(sCharWidth, align));
+                var padding = BinaryUtil.ComputePadding(currentPosition, Math.Min(charWidth, align));
                 var stringEnc = charWidth == 2 ? Encoding.Unicode : encoding;
                 var sizeOf = marshalAs != null ? (int?)(marshalAs.SizeConst * charWidth) : null;
                 currentPosition += BinaryUtil.UpdatePadding(buffer, padding);
@@ -657,7 +655,7 @@ namespace ElviLor.Enc.Net
                 : null;
 
             int charWidth = encodeTarget is string ? BinaryUtil.GetStringCharWidth(member) : 1;
-            return Encode(encodeTarget!, align, isDefaultAlign, isLittleEndian, marshalAs, encoding,
+            return Encode(encodeTarget, align, isDefaultAlign, isLittleEndian, marshalAs, encoding,
                 ref currentPosition, buffer, charWidth);
         }
 

@@ -501,7 +501,7 @@ public static class BinaryUtil
                     continue;
                 }
 
-                var obj = member is null ? (object?)null : member.GetValue(source);
+                var obj = member.GetValue(source);
 
                 if (obj is null && GetSize(mType!) > 0)
                 {
@@ -515,7 +515,6 @@ public static class BinaryUtil
             }
 
             size += ComputePadding(size, align);
-            return;
         }
     }
 
@@ -795,7 +794,7 @@ public static class BinaryUtil
 
     private static int WriteBytes(Span<byte> span, object? value)
     {
-        var bytesWritten = value switch
+        return value switch
         {
             Enum e => WriteEnumBytes(span, e),
             byte byteValue => WriteSimpleValue(span, byteValue),
@@ -812,8 +811,6 @@ public static class BinaryUtil
             double doubleValue => WritePrimitiveBytes(span, doubleValue),
             _ => WriteConverterValue(span, value!) // 마지막에 타입변환기 시도
         };
-
-        return bytesWritten;
     }
 
     private static int WriteConverterValue(Span<byte> span, object value)
@@ -845,7 +842,7 @@ public static class BinaryUtil
     private static int WriteEnumBytes(Span<byte> span, object source)
     {
         var underlyingType = Enum.GetUnderlyingType(source.GetType());
-        var bytesWritten = Type.GetTypeCode(underlyingType) switch
+        return Type.GetTypeCode(underlyingType) switch
         {
             TypeCode.Byte => WriteSimpleValue(span, (byte)source),
             TypeCode.SByte => WriteSimpleValue(span, unchecked((byte)(sbyte)source)),
@@ -863,8 +860,6 @@ public static class BinaryUtil
             TypeCode.Decimal => WritePrimitiveBytes(span, (decimal)source),
             _ => 0
         };
-
-        return bytesWritten;
     }
 
     private static void ReverseBytes2(Span<byte> span)
@@ -886,8 +881,7 @@ public static class BinaryUtil
     {
         for (var i = 0; i < span.Length; i += 8)
         {
-            var segment = span.Slice(i, 8);
-            segment.Reverse();
+            span.Slice(i, 8).Reverse();
         }
     }
 
