@@ -266,10 +266,10 @@ public abstract class AbstractRentedBuffer<T> : DisposableBase, IReadOnlyRentedB
   {
     get
     {
-      (int start, int intLength) = range.GetOffsetAndLength(Length);
+      (int start, int length) = range.GetOffsetAndLength(Length);
 
-      if (start >= 0 && intLength >= 0 && start + intLength <= Length)
-        return ReadOnlySequence.Slice(start, intLength);
+      if (start >= 0 && length >= 0 && start + length <= Length)
+        return ReadOnlySequence.Slice(start, length);
         
       throw new ArgumentOutOfRangeException(nameof(range), "지정된 범위가 버퍼의 유효한 범위를 벗어났습니다.");
     }

@@ -142,24 +142,24 @@ namespace ElviLor.Enc.Net
                     align, isDefaultAlign, isLittleEndian, encoding, ref offset);
             }
 
-            var field = memberInfo.GetValue(source);
-            if (memberType.IsArray && field is Array array)
+            var memberValue = memberInfo.GetValue(source);
+            if (memberType.IsArray && memberValue is Array array)
                 return DecodeArray(buf, align, isDefaultAlign, isLittleEndian, encoding,
                     ref offset, memberType, array);
 
             return DecodeMember(buf, align, isDefaultAlign, isLittleEndian, encoding,
-                memberType, source, field, memberInfo, ref offset);
+                memberType, source, memberValue, memberInfo, ref offset);
         }
 
         private static int DecodeMember(
             ReadOnlySequence<byte> buf, int align, bool isDefaultAlign, bool isLittleEndian, Encoding encoding,
-            Type memberType, object? source, object? field, MemberInfo memberInfo, ref int offset)
+            Type memberType, object? source, object? memberValue, MemberInfo memberInfo, ref int offset)
         {
             int typeSize = 0;
             if (!BinaryUtil.CheckMarshalAs(memberInfo, align, isDefaultAlign, ref typeSize))
             {
-                typeSize = field == null ? BinaryUtil.GetSize(memberType) : 0;
-                if (typeSize == 0) BinaryUtil.SizeOf(field!, align, isDefaultAlign, ref typeSize);
+                typeSize = memberValue == null ? BinaryUtil.GetSize(memberType) : 0;
+                if (typeSize == 0) BinaryUtil.SizeOf(memberValue!, align, isDefaultAlign, ref typeSize);
             }
 
             var effectiveType = BinaryUtil.Unwrap(memberType);
@@ -168,8 +168,8 @@ namespace ElviLor.Enc.Net
                 return DecodePrimitiveMember(buf, align, isLittleEndian, encoding, source, memberInfo, typeSize, ref offset);
             }
 
-            var byteSize = Decode(buf, align, isDefaultAlign, isLittleEndian, encoding, memberType, field, ref offset, null);
-            if (memberType.IsValueType && source != null) memberInfo.SetValue(source, field);
+            var byteSize = Decode(buf, align, isDefaultAlign, isLittleEndian, encoding, memberType, memberValue, ref offset, null);
+            if (memberType.IsValueType && source != null) memberInfo.SetValue(source, memberValue);
             return byteSize;
         }
 
@@ -200,23 +200,23 @@ namespace ElviLor.Enc.Net
             ref int offset, Type memberType, Array array)
         {
             var elemType = memberType.GetElementType()!;
-            var nullType = Nullable.GetUnderlyingType(elemType);
-            if (nullType != null)
+            var underlyingType = Nullable.GetUnderlyingType(elemType);
+            if (underlyingType != null)
             {
-                var nullableArray = Array.CreateInstance(nullType, array.Length);
+                var rawArray = Array.CreateInstance(underlyingType, array.Length);
                 int byteSize = DecodeArray(buf, align, isDefaultAlign, isLittleEndian, encoding,
-                    ref offset, nullableArray.GetType(), nullableArray);
+                    ref offset, rawArray.GetType(), rawArray);
 
                 if (array.Rank == 1)
                 {
                     for (int i = 0, len = array.Length; i < len; ++i)
-                        array.SetValue(nullableArray.GetValue(i), i);
+                        array.SetValue(rawArray.GetValue(i), i);
                 }
                 else
                 {
                     int idx = 0;
-                    foreach (var indice in BinaryUtil.Indices(array))
-                        array.SetValue(nullableArray.GetValue(idx++), indice);
+                    foreach (var indices in BinaryUtil.Indices(array))
+                        array.SetValue(rawArray.GetValue(idx++), indices);
                 }
                 return byteSize;
             }
@@ -249,14 +249,14 @@ namespace ElviLor.Enc.Net
                 return byteSize;
             }
 
-            foreach (var indice in BinaryUtil.Indices(array))
+            foreach (var indices in BinaryUtil.Indices(array))
             {
-                var obj = array.GetValue(indice);
+                var obj = array.GetValue(indices);
                 if (obj == null) continue;
                 var objType = obj.GetType();
                 byteSize += Decode(buf, align, isDefaultAlign, isLittleEndian, encoding,
                     objType, obj, ref offset, null);
-                if (objType.IsValueType) array.SetValue(obj, indice);
+                if (objType.IsValueType) array.SetValue(obj, indices);
             }
             return byteSize;
         }
@@ -270,10 +270,10 @@ namespace ElviLor.Enc.Net
             var totalSize = array.Length * typeSize;
             var pos = offset + padding;
 
-            var pool = ArrayPool<byte>.Shared.Rent(totalSize);
+            var rented = ArrayPool<byte>.Shared.Rent(totalSize);
             try
             {
-                var span = pool.AsSpan(0, totalSize);
+                var span = rented.AsSpan(0, totalSize);
                 buf.Slice(pos, totalSize).CopyTo(span);
 
                 if (!isLittleEndian) BinaryUtil.Ordering(span, 0, typeSize);
@@ -283,8 +283,8 @@ namespace ElviLor.Enc.Net
                     if (array.Rank > 1)
                     {
                         int ci = 0;
-                        foreach (var indice in BinaryUtil.Indices(array))
-                            array.SetValue((char)span[ci++], indice);
+                        foreach (var indices in BinaryUtil.Indices(array))
+                            array.SetValue((char)span[ci++], indices);
                     }
                     else
                     {
@@ -296,22 +296,22 @@ namespace ElviLor.Enc.Net
                 else if (BinaryUtil.TryGetConverter(elemType, out var converter))
                 {
                     int ci = 0;
-                    foreach (var indice in BinaryUtil.Indices(array))
+                    foreach (var indices in BinaryUtil.Indices(array))
                     {
-                        array.SetValue(converter!.Read(span.Slice(ci, typeSize)), indice);
+                        array.SetValue(converter!.Read(span.Slice(ci, typeSize)), indices);
                         ci += typeSize;
                     }
                 }
                 else
                 {
-                    Buffer.BlockCopy(pool, 0, array, 0, totalSize);
+                    Buffer.BlockCopy(rented, 0, array, 0, totalSize);
                 }
 
                 offset += padding + totalSize;
             }
             finally
             {
-                ArrayPool<byte>.Shared.Return(pool, true);
+                ArrayPool<byte>.Shared.Return(rented, true);
             }
 
             return totalSize + padding;
@@ -496,11 +496,11 @@ namespace ElviLor.Enc.Net
             else if (source is Array arr)
             {
                 var elemType = sourceType.GetElementType()!;
-                var nullType = Nullable.GetUnderlyingType(elemType);
-                if (nullType != null)
+                var underlyingType = Nullable.GetUnderlyingType(elemType);
+                if (underlyingType != null)
                 {
-                    arr = ToRawArray(arr, nullType);
-                    elemType = nullType;
+                    arr = ToRawArray(arr, underlyingType);
+                    elemType = underlyingType;
                 }
 
                 if (BinaryUtil.IsSerializablePrimitive(elemType))
@@ -546,9 +546,9 @@ namespace ElviLor.Enc.Net
                     }
                     else
                     {
-                        foreach (var indice in BinaryUtil.Indices(arr))
+                        foreach (var indices in BinaryUtil.Indices(arr))
                         {
-                            if (!Encode(arr.GetValue(indice)!, align, isDefaultAlign, isLittleEndian,
+                            if (!Encode(arr.GetValue(indices)!, align, isDefaultAlign, isLittleEndian,
                                 null, encoding, ref currentPosition, buffer, 1))
                                 return false;
                         }
@@ -599,9 +599,9 @@ namespace ElviLor.Enc.Net
             }
 
             int idx = 0;
-            foreach (var indice in BinaryUtil.Indices(source))
+            foreach (var indices in BinaryUtil.Indices(source))
             {
-                var obj = source.GetValue(indice);
+                var obj = source.GetValue(indices);
                 if (obj != null) arr.SetValue(obj, idx);
                 ++idx;
             }

@@ -41,7 +41,7 @@ public static class BinaryUtil
     /// <summary>
     /// 동일 타입의 중복 리플렉션을 방지하기 위해 Size를 캐싱합니다.
     /// </summary>
-    private static readonly ConcurrentDictionary<(Type ObjType, int Align, int Generation), int> SIZES = new();
+    private static readonly ConcurrentDictionary<(Type ObjType, int Align, int Generation), int> SizeCache = new();
 
     /// <summary>
     /// 변환기 캐시(타입 기반).
@@ -66,10 +66,10 @@ public static class BinaryUtil
     private static void SweepStaleGenerations()
     {
         var sweepGen = Volatile.Read(ref memberConverterVersion);
-        foreach (var key in SIZES.Keys)
+        foreach (var key in SizeCache.Keys)
         {
             if (key.Generation != sweepGen)
-                SIZES.TryRemove(key, out _);
+                SizeCache.TryRemove(key, out _);
         }
         foreach (var key in TypeAlignments.Keys)
         {
@@ -127,7 +127,7 @@ public static class BinaryUtil
 
         // 리플렉션 변환기가 등록되면, 이미 계산해둔 멤버 크기/정렬이 틀어질 수 있으므로 캐시를 초기화합니다.
         Interlocked.Increment(ref memberConverterVersion);
-        SIZES.Clear();
+        SizeCache.Clear();
         TypeAlignments.Clear();
         FieldSizeCache.Clear();
         SweepStaleGenerations();
@@ -161,7 +161,7 @@ public static class BinaryUtil
         // 멤버 크기/정렬이 바뀔 수 있으니 캐시 무효화
         Interlocked.Increment(ref memberConverterVersion);
         MemberConverterCache.Clear();
-        SIZES.Clear();
+        SizeCache.Clear();
         TypeAlignments.Clear();
         FieldSizeCache.Clear();
         SweepStaleGenerations();
@@ -531,7 +531,7 @@ public static class BinaryUtil
     {
         if (type is null) return 0;
         var generation = Volatile.Read(ref memberConverterVersion);
-        return SIZES.GetOrAdd((type, align, generation), static key =>
+        return SizeCache.GetOrAdd((type, align, generation), static key =>
         {
             var sizeOfType = key.ObjType;
             var objAlign = key.Align;
@@ -661,9 +661,9 @@ public static class BinaryUtil
             throw new ArgumentOutOfRangeException(nameof(sizeConst));
 
         var byteCount = encoding.GetByteCount(str);
-        var sizeZero = sizeConst ?? byteCount;
+        var writeSize = sizeConst ?? byteCount;
 
-        var span = writer.GetSpan(sizeZero);
+        var span = writer.GetSpan(writeSize);
 
         if (sizeConst.HasValue && byteCount != sizeConst.Value)
         {
@@ -672,16 +672,16 @@ public static class BinaryUtil
             else
             {
                 var encoded = encoding.GetBytes(str.AsSpan(), span); // 실제 인코딩 크기
-                var padLength = sizeZero - encoded;
+                var padLength = writeSize - encoded;
                 span.Slice(encoded, padLength).Clear(); // 나머지 padding은 0으로 초기화
             }
         }
         else
             encoding.GetBytes(str.AsSpan(), span);
 
-        writer.Advance(sizeZero);
+        writer.Advance(writeSize);
 
-        return sizeZero;
+        return writeSize;
     }
 
     internal static int WriteArray(IBufferWriter<byte> writer, Array? array, Type elemType, bool isLittleEndian)

@@ -6,7 +6,7 @@ namespace ElviLor.Enc.Net;
 public class SafeGlobalIntPtr : IDisposable
 {
     private readonly IntPtr ptr;
-    private int isDisposing;
+    private int isDisposed;
 
     public SafeGlobalIntPtr(int cb) => ptr = Marshal.AllocHGlobal(cb);
 
@@ -24,7 +24,7 @@ public class SafeGlobalIntPtr : IDisposable
 
     protected virtual void Dispose(bool disposing)
     {
-        if (Interlocked.Exchange(ref isDisposing, 1) == 0)
+        if (Interlocked.Exchange(ref isDisposed, 1) == 0)
             Marshal.FreeHGlobal(ptr);
     }
 }
