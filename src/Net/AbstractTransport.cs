@@ -442,8 +442,8 @@ public abstract partial class AbstractTransport<TTransport> // 동시 실행conf
 {
     // 피드백 루프 문제를 코드로 점검.
     // Transport 내부에서 백프레셔 등으로 쓰기 큐가 꽉 차면, Task.Run으로 쓰기를 밀어 넣음.
-    // 6. 이 쓰기 작업이 SendChannel을 꽉 채워 _writable을 0으로 만듦.
-    // 7. Netty가 "쓰기 중단"을 보고 채널을 멈추면 파이프라인이 쓰기 큐(ChannelOutboundBuffer)에서 대기하게 됨.
+    // 이 쓰기 작업이 SendChannel을 꽉 채워 _writable을 0으로 만듦.
+    // Netty가 "쓰기 중단"을 보고 채널을 멈추면 파이프라인이 쓰기 큐(ChannelOutboundBuffer)에서 대기하게 됨.
     // ⚠️ 이것이 Writability가 Stop이면 쓰기 중단하는 원인 중에 하나임.
     // 백프레셔 작업 직렬화를 위해서 SingleConsumerQueue 체인을 사용하기로 함. 대부분 1건의 대기가 일어나기에 Size=1로 생성.
 
