@@ -28,6 +28,11 @@ public class WritableRentedBuffer<T> : AbstractRentedBuffer<T>, IWritableRentedB
   private readonly int _maxCapacity;
 
   /// <summary>
+  /// AsReadOnly()로 읽기 전용 뷰와 공유한 배열. 이 배열에 쓰기 전에만 복사(COW)합니다.
+  /// </summary>
+  private T[]? _sharedArray;
+
+  /// <summary>
   /// 주어진 바이트 수만큼의 용량으로 쓰기 가능한 버퍼를 초기화합니다.
   /// 지정된 크기만큼의 배열을 풀에서 임대하여 버퍼 데이터를 저장합니다.
   /// </summary>
@@ -220,13 +225,14 @@ public class WritableRentedBuffer<T> : AbstractRentedBuffer<T>, IWritableRentedB
   public IReadOnlyRentedBuffer<T> AsReadOnly()
   {
     ThrowIfDisposed();
+    _sharedArray = RentedArray;
     return new ReadOnlyRentedBuffer<T>(this);
   }
 
   /// <summary>
   /// 버퍼의 현재 용량이 지정된 요구 용량을 충족하도록 버퍼 크기를 조정합니다 (필요 시 확장).
   /// 확장 시 새로운 배열을 ArrayPool에 임대하여 기존 내용을 복사하고, 참조 카운트가 1 이하일 때만 기존 배열을 풀에 반환합니다.
-  /// 참조 카운트가 1보다 크면(읽기 전용 뷰와 배열 공유, COW) 용량이 충분해도 같은 크기의 새 배열에 복사합니다.
+  /// 참조 카운트가 1보다 크고 현재 배열을 읽기 전용 뷰와 공유 중이면(COW) 용량이 충분해도 같은 크기의 새 배열에 한 번 복사합니다.
   /// 스레드 안전하지 않습니다.
   /// 이 메서드는 내부적으로 사용됩니다.
   /// </summary>
@@ -236,7 +242,7 @@ public class WritableRentedBuffer<T> : AbstractRentedBuffer<T>, IWritableRentedB
   private void EnsureCapacity(long requiredCapacity)
   {
     bool copyOnly = requiredCapacity <= Capacity;
-    if (copyOnly && ReferenceCount <= 1)
+    if (copyOnly && (ReferenceCount <= 1 || !ReferenceEquals(RentedArray, _sharedArray)))
       return;
     
     if (!copyOnly && !_allowResize)

@@ -29,8 +29,10 @@ public class RentedBufferTests
         buffer.GetSpan(1)[0] = 4;
         buffer.Advance(1);
         Assert.Equal(3, view.WrittenSpan[2]);
+        var copy = buffer.ArraySegment.Array;
         buffer[0] = 7;
         Assert.Equal((7, 1), (buffer[0], view.WrittenSpan[0]));
+        Assert.Same(copy, buffer.ArraySegment.Array);
         buffer.Reset();
         buffer.Write(new byte[] { 9, 9 });
         Assert.Equal(new byte[] { 9, 9 }, buffer.WrittenSpan.ToArray());
