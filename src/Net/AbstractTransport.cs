@@ -679,7 +679,7 @@ public abstract partial class AbstractTransport<TTransport> // 동시 실행conf
         );
 
         // 채널이 비우기를 기다리게 되는 시점부터 쓰기 가능 신호를 내린다(WriteAsync는 이미 완료).
-        UpdateWritability(WriteBufferHighWaterMark);
+        if (Interlocked.Exchange(ref _writable, 0) != 0) FireWritabilityChanged();
         try
         {
             // 단일 읽기: WaitToWriteAsync → 공간 생김 시 다른 대기자에게 알림 → TryWrite.

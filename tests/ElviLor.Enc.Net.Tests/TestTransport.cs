@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Reflection;
+using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 
 namespace ElviLor.Enc.Net.Tests;
@@ -7,7 +8,7 @@ namespace ElviLor.Enc.Net.Tests;
 /// <summary>
 /// 테스트에서 파생한 전송체: 보낸 버퍼를 기록하고, 연결 시 실제 전송체처럼 Open/Active 상태가 된다.
 /// </summary>
-public sealed class TestTransport : AbstractTransport<TestTransport>
+public class TestTransport : AbstractTransport<TestTransport>
 {
     public readonly List<byte[]> Sent = new();
     public readonly List<IReadOnlyRentedBuffer<byte>> Created = new();
@@ -77,6 +78,12 @@ public sealed class TestTransport : AbstractTransport<TestTransport>
             await Task.Delay(5);
         }
     }
+}
+
+/// <summary>송신 채널을 용량 1로 묶은 전송체.</summary>
+public sealed class BoundedTestTransport : TestTransport
+{
+    protected override Channel<IReadOnlyRentedBuffer<byte>> CreateSendChannel() => System.Threading.Channels.Channel.CreateBounded<IReadOnlyRentedBuffer<byte>>(1);
 }
 
 /// <summary>풀과 읽기 작업 테스트용 IEventArg.</summary>

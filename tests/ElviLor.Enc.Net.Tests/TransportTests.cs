@@ -96,6 +96,29 @@ public class TransportTests
     }
 
     [Fact]
+    public async Task FullBoundedSendChannelStopsWritabilityUntilItDrains()
+    {
+        using var t = new BoundedTestTransport { WriteBufferHighWaterMark = 4, WriteBufferLowWaterMark = 2 };
+        var gate = new TaskCompletionSource();
+        t.OnSend = _ => gate.Task;
+        var changes = new List<bool>();
+        t.WritabilityChanged += tr => { lock (changes) changes.Add(t.IsWritable); };
+        t.Connect();
+
+        t.Write(new byte[] { 1 });
+        await TestTransport.Until(() => { lock (t.Sent) return t.Sent.Count == 1; });
+        t.Write(new byte[] { 2 });
+        t.Write(new byte[] { 3 });
+        Assert.False(t.IsWritable);
+        Assert.Equal(new[] { false }, changes);
+
+        gate.SetResult();
+        await TestTransport.Until(() => t.PendingWriteCount == 0 && t.Sent.Count == 3);
+        Assert.True(t.IsWritable);
+        Assert.Equal(new[] { false, true }, changes);
+    }
+
+    [Fact]
     public void StateSetterKeepsScheduledBitsAndCloseRaisesInactiveOnce()
     {
         using var t = new TestTransport();
